@@ -30,6 +30,8 @@ public class Plugin : BaseUnityPlugin
     internal static ConfigEntry<int> CfgHealth, CfgDamageCap, CfgRats;
     internal static ConfigEntry<float> CfgHiddenSpeed, CfgTrigger, CfgTruckSafe, CfgFirst, CfgIntervalMin, CfgIntervalMax, CfgWarn;
     internal static ConfigEntry<float> CfgWaveLength, CfgWaveSpeed, CfgWaveWidth, CfgDps, CfgSlow, CfgExposed;
+    internal static ConfigEntry<float> CfgNotice, CfgForget, CfgHoldTime, CfgSlamSpeed;
+    internal static ConfigEntry<int> CfgSlamDamage;
 
     internal static Plugin Instance;
     internal static ManualLogSource Log;
@@ -54,6 +56,11 @@ public class Plugin : BaseUnityPlugin
         CfgHealth = c.Bind("King", "Health", 120, new ConfigDescription("Hit points. It can only be hit while exposed.", new AcceptableValueRange<int>(10, 3000)));
         CfgHiddenSpeed = c.Bind("King", "HiddenSpeed", 2.5f, new ConfigDescription("Speed of the king moving inside the walls (m/s).", new AcceptableValueRange<float>(0.5f, 10f)));
         CfgExposed = c.Bind("King", "ExposedAfterWave", 6f, new ConfigDescription("The king stays out of the wall during the wave and this long after it (s).", new AcceptableValueRange<float>(0f, 60f)));
+        CfgNotice = c.Bind("King", "NoticeRange", 60f, new ConfigDescription("Inside the walls, the king follows a player within this range (m).", new AcceptableValueRange<float>(5f, 100f)));
+        CfgForget = c.Bind("King", "ForgetAfter", 15f, new ConfigDescription("Seconds the king keeps going to the spot where it last heard a player.", new AcceptableValueRange<float>(0f, 120f)));
+        CfgHoldTime = c.Bind("King", "HoldTime", 3f, new ConfigDescription("Seconds a player may hold the king while it is out. 0 = every grab is broken.", new AcceptableValueRange<float>(0f, 30f)));
+        CfgSlamSpeed = c.Bind("King", "SlamSpeed", 6f, new ConfigDescription("Impact speed that hurts the king when it is held or dropped (m/s). 0 = no slam damage.", new AcceptableValueRange<float>(0f, 30f)));
+        CfgSlamDamage = c.Bind("King", "SlamDamage", 20, new ConfigDescription("Damage of one slam.", new AcceptableValueRange<int>(0, 500)));
 
         CfgTrigger = c.Bind("Wave", "TriggerRange", MinPlayerDistance, new ConfigDescription("A wave starts only when a player is within this range of the king (m)...", new AcceptableValueRange<float>(3f, 60f)));
         CfgTruckSafe = c.Bind("Wave", "TruckSafeRange", 20f, new ConfigDescription("...never within this range of the truck (m)...", new AcceptableValueRange<float>(0f, 100f)));
