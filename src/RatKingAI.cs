@@ -412,9 +412,11 @@ namespace RoiDesRats
                         // range and both of them away from the truck.
                         if (Time.time >= nextWave && near != null && dist <= Plugin.CfgTrigger.Value && FarFromTruck(near))
                         {
-                            // A positive warning time goes through Warn first; otherwise the state
-                            // goes straight to Wave.
-                            SetState(Plugin.CfgWarn.Value > 0f ? State.Warn : State.Wave);
+                            // A positive warning time goes through Warn first; otherwise the wave
+                            // is launched at once, and without a path the next one waits 10 s.
+                            if (Plugin.CfgWarn.Value > 0f) SetState(State.Warn);
+                            else if (LaunchWave(near)) SetState(State.Wave);
+                            else nextWave = Time.time + 10f;
                         }
                         break;
                     }
