@@ -47,18 +47,31 @@ public class RuleTests
     public void The_bonus_chance_is_rolled_once_per_level()
     {
         using var w = new World("[Spawn];BonusChance = 0");
+        var points = LevelGenerator.Instance.LevelPathPoints.ToList();
+        // A new level, generated a frame after it appears.
+        LevelGenerator NextLevel(bool quiet)
+        {
+            var next = new GameObject("Next level").AddComponent<LevelGenerator>();
+            next.LevelPathPoints.AddRange(points.Where(p => p.Truck || quiet));
+            w.Run(0.1f);
+            next.Generated = true;
+            return next;
+        }
         w.Run(6f);
         Plugin.CfgSpawnChance.Value = 100;
         w.Run(6f);
         Assert.Null(w.King);
-        // The next level rolls again; a won roll holds while quiet points are missing.
-        var points = LevelGenerator.Instance.LevelPathPoints;
-        var next = new GameObject("Next level").AddComponent<LevelGenerator>();
-        next.LevelPathPoints.AddRange(points.Where(p => p.Truck));
-        next.Generated = true;
+        // The next level rolls again and loses.
+        Plugin.CfgSpawnChance.Value = 0;
+        NextLevel(true);
+        w.Run(6f);
+        Assert.Null(w.King);
+        // A won roll holds while quiet points are missing.
+        Plugin.CfgSpawnChance.Value = 100;
+        var last = NextLevel(false);
         w.Run(6f);
         Plugin.CfgSpawnChance.Value = 0;
-        next.LevelPathPoints.AddRange(points.Where(p => !p.Truck));
+        last.LevelPathPoints.AddRange(points.Where(p => !p.Truck));
         w.Run(2f);
         Assert.NotNull(w.King);
     }
@@ -116,6 +129,15 @@ public class RuleTests
             w.Player.transform.position = new Vector3(-1f, 0f, -14f);
             w.RunUntil(RatKingAI.State.Lurk, 3f);
             Assert.Contains("No path to the player: wave cancelled", w.Log);
+            Assert.DoesNotContain("Wave towards", w.Log);
+        }
+        using (var w = new World(SpawnKey + ";[Wave];FirstWaveDelay = 0;Warning = 2"))
+        {
+            w.Press(KeyCode.F2);
+            w.RunUntil(RatKingAI.State.Warn);
+            // A path under 1 m launches no wave.
+            w.Player.transform.position = w.King.transform.position;
+            w.RunUntil(RatKingAI.State.Lurk, 3f);
             Assert.DoesNotContain("Wave towards", w.Log);
         }
     }
