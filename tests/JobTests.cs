@@ -9,7 +9,7 @@ namespace RoiDesRats.Tests;
 // One test a job of shared/jobs.md, through the plug-in as the example host loads it.
 public class JobTests
 {
-    const string SpawnKey = "[Debug];EnableSpawnKey = true";
+    internal const string SpawnKey = "[Debug];EnableSpawnKey = true";
 
     [Fact]
     public void J1_Load_binds_every_setting_reads_edits_and_registers_the_prefab()
@@ -105,13 +105,22 @@ public class JobTests
         Assert.Contains("took 3 damage", w.Log);
     }
 
-    static void ToExposed(World w)
+    internal static void ToExposed(World w)
     {
         w.Press(KeyCode.F2);
         w.RunUntil(RatKingAI.State.Exposed);
     }
 
-    const string Fast = SpawnKey + ";[Wave];FirstWaveDelay = 0;Warning = 0";
+    internal const string Fast = SpawnKey + ";[Wave];FirstWaveDelay = 0;Warning = 0";
+
+    // Lifts the held king 2.5 m, lets go and lets him fall.
+    internal static void DropFromHigh(World w, PhysGrabber grabber)
+    {
+        w.Body.transform.position += Vector3.up * 2.5f;
+        w.Run(0.1f);
+        grabber.ReleaseObject();
+        w.Run(1.5f);
+    }
 
     [Fact]
     public void J7_A_held_then_dropped_king_slams_into_the_floor()
@@ -122,10 +131,7 @@ public class JobTests
         grabber.Grab(w.Body.physGrabObject);
         w.Run(0.5f);
         Assert.Equal(RatKingAI.State.Exposed, w.King.state);
-        w.Body.transform.position += Vector3.up * 2.5f;
-        w.Run(0.1f);
-        grabber.ReleaseObject();
-        w.Run(1.5f);
+        DropFromHigh(w, grabber);
         Assert.Contains("Slammed at", w.Log);
         Assert.Equal(100, w.King.GetComponent<EnemyHealth>().healthCurrent);
         Assert.Equal(RatKingAI.State.Flee, w.King.state);

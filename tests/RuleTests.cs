@@ -2,14 +2,14 @@ using System.Linq;
 using Photon.Pun;
 using UnityEngine;
 using Xunit;
+using static RoiDesRats.Tests.JobTests;
 
 namespace RoiDesRats.Tests;
 
 // The rules the jobs rest on, related cases grouped.
 public class RuleTests
 {
-    const string SpawnKey = "[Debug];EnableSpawnKey = true";
-    const string Fast = SpawnKey + ";[Wave];FirstWaveDelay = 0;Warning = 0";
+    const string Warned = SpawnKey + ";[Wave];FirstWaveDelay = 0;Warning = 2";
 
     [Fact]
     public void Language_codes_are_normalised_and_a_set_language_beats_the_locale()
@@ -122,7 +122,7 @@ public class RuleTests
             w.RunUntil(RatKingAI.State.Wave);
             Assert.Contains("Wave towards Host: 5 m.", w.Log);
         }
-        using (var w = new World(SpawnKey + ";[Wave];FirstWaveDelay = 0;Warning = 2"))
+        using (var w = new World(Warned))
         {
             w.Press(KeyCode.F2);
             w.RunUntil(RatKingAI.State.Warn);
@@ -131,7 +131,7 @@ public class RuleTests
             Assert.Contains("No path to the player: wave cancelled", w.Log);
             Assert.DoesNotContain("Wave towards", w.Log);
         }
-        using (var w = new World(SpawnKey + ";[Wave];FirstWaveDelay = 0;Warning = 2"))
+        using (var w = new World(Warned))
         {
             w.Press(KeyCode.F2);
             w.RunUntil(RatKingAI.State.Warn);
@@ -147,7 +147,7 @@ public class RuleTests
     {
         foreach (var move in new System.Action<World>[] { w => w.Player.transform.position = new Vector3(0f, 0f, 24f), w => w.Player.RoomVolumeCheck.inTruck = true })
         {
-            using var w = new World(SpawnKey + ";[Wave];FirstWaveDelay = 0;Warning = 2");
+            using var w = new World(Warned);
             w.Press(KeyCode.F2);
             w.RunUntil(RatKingAI.State.Warn);
             move(w);
@@ -162,16 +162,14 @@ public class RuleTests
     {
         using (var w = new World(Fast + ";[King];HoldTime = 0"))
         {
-            w.Press(KeyCode.F2);
-            w.RunUntil(RatKingAI.State.Exposed);
+            ToExposed(w);
             w.Player.GetComponent<PhysGrabber>().Grab(w.Body.physGrabObject);
             w.Run(0.3f);
             Assert.Empty(w.Body.physGrabObject.playerGrabbing);
         }
         using (var w = new World(Fast + ";[King];HoldTime = 3;ExposedAfterWave = 30"))
         {
-            w.Press(KeyCode.F2);
-            w.RunUntil(RatKingAI.State.Exposed);
+            ToExposed(w);
             w.Player.GetComponent<PhysGrabber>().Grab(w.Body.physGrabObject);
             w.Run(1f);
             Assert.Single(w.Body.physGrabObject.playerGrabbing);
@@ -185,14 +183,10 @@ public class RuleTests
     public void Slam_speed_zero_turns_slam_damage_off()
     {
         using var w = new World(Fast + ";[King];SlamSpeed = 0");
-        w.Press(KeyCode.F2);
-        w.RunUntil(RatKingAI.State.Exposed);
+        ToExposed(w);
         var grabber = w.Player.GetComponent<PhysGrabber>();
         grabber.Grab(w.Body.physGrabObject);
-        w.Body.transform.position += Vector3.up * 2.5f;
-        w.Run(0.1f);
-        grabber.ReleaseObject();
-        w.Run(1.5f);
+        DropFromHigh(w, grabber);
         Assert.DoesNotContain("Slammed", w.Log);
         Assert.Equal(120, w.King.GetComponent<EnemyHealth>().healthCurrent);
     }
@@ -201,8 +195,7 @@ public class RuleTests
     public void Killed_over_a_pit_the_orb_drops_a_step_in_from_the_last_edge()
     {
         using var w = new World(Fast);
-        w.Press(KeyCode.F2);
-        w.RunUntil(RatKingAI.State.Exposed);
+        ToExposed(w);
         w.Player.GetComponent<PhysGrabber>().Grab(w.Body.physGrabObject);
         w.Body.transform.position = new Vector3(5f, 0.3f, 9.5f);
         w.Run(0.2f);
