@@ -129,7 +129,7 @@ public class Plugin : BaseUnityPlugin
         Setup.levelsCompletedMax = 10;
         var rarity = ScriptableObject.CreateInstance<RarityPreset>();
         rarity.name = NAME + " Rarity";
-        rarity.chance = Mathf.Max(1f, CfgPoolWeight.Value);
+        rarity.chance = CfgPoolWeight.Value;
         rarity.hideFlags = HideFlags.DontUnloadUnusedAsset;
         Setup.rarityPreset = rarity;
         var content = ScriptableObject.CreateInstance<EnemyContent>();

@@ -308,8 +308,11 @@ namespace RoiDesRats
                     // trigger range, and both are clear of the truck.
                     if (Time.time >= nextWave && near && dist <= Plugin.CfgTrigger.Value && FarFromTruck(near))
                     {
-                        // A CfgWarn of 0 skips the warning.
-                        SetState(Plugin.CfgWarn.Value > 0f ? State.Warn : State.Wave);
+                        // A CfgWarn of 0 skips the warning: the wave is launched at once, and
+                        // without a path the next one waits 10 s.
+                        if (Plugin.CfgWarn.Value > 0f) SetState(State.Warn);
+                        else if (LaunchWave(near)) SetState(State.Wave);
+                        else nextWave = Time.time + 10f;
                     }
                     break;
                 }

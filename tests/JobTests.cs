@@ -32,6 +32,9 @@ public class JobTests
         Assert.NotNull(model.Find("King Squeaks").GetComponent<AudioSource>());
         Assert.Equal(6, Kit.Materials.Length);
         Assert.NotNull(prefab.GetComponentInChildren<RatKingAI>(true));
+        // A weight of 0 keeps it out of the normal draw.
+        using var never = new World("[Spawn];PoolWeight = 0");
+        Assert.Equal(0f, Assert.Single(Enemies.RegisteredEnemies).rarityPreset.chance);
     }
 
     [Fact]
