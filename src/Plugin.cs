@@ -6,7 +6,6 @@ using REPOLib.Modules;
 using REPOLib.Objects.Sdk;
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine;
 using UnityEngine.AI;
 

@@ -8,11 +8,6 @@
  */
 using System;
 using System.Collections.Generic;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using Photon.Pun;
-using REPOLib.Modules;
 using UnityEngine;
 using UnityEngine.AI;
 
@@ -298,7 +293,7 @@ namespace RoiDesRats
             Snd.Source(model, "King Squeaks", 1.5f, 14f);
 
             // The AI lives on the controller.
-            ((Component)ratShell.Controller).gameObject.AddComponent<RatKingAI>();
+            ratShell.Controller.gameObject.AddComponent<RatKingAI>();
 
             return ratShell.Prefab;
         }
