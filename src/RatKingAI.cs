@@ -218,17 +218,17 @@ namespace RoiDesRats
             }
 
             // Walls to hide against: everything vision-obstructing, minus props and entities
-            int obs = 1 << erb.gameObject.layer;
+            int own = 1 << erb.gameObject.layer;
             // Gathers the layers of his own rigidbody and colliders so wall rays do not hit his
             // own body.
             foreach (Collider c in erb.GetComponentsInChildren<Collider>(true))
-                obs |= 1 << c.gameObject.layer;
-            int keep = LayerMask.GetMask("Player", "PhysGrabObject", "PhysGrabObjectCart",
+                own |= 1 << c.gameObject.layer;
+            int notWalls = LayerMask.GetMask("Player", "PhysGrabObject", "PhysGrabObjectCart",
                                          "PhysGrabObjectHinge", "Enemy", "Ragdoll", "Triggers");
             // The mask starts from the vision-obstructing layers. It removes his own layers except
             // Default, so walls on Default still count, and then removes players, grabbable props,
             // enemies, ragdolls and triggers.
-            wallMask = (int)SemiFunc.LayerMaskGetVisionObstruct() & ~(obs & ~LayerMask.GetMask("Default")) & ~keep;
+            wallMask = (int)SemiFunc.LayerMaskGetVisionObstruct() & ~(own & ~LayerMask.GetMask("Default")) & ~notWalls;
 
             // RatSlam sits on the rigidbody's object and forwards its collisions to Body.
             var slam = erb.gameObject.AddComponent<RatSlam>();
@@ -510,7 +510,7 @@ namespace RoiDesRats
                             // Both the follow target and the body must have arrived, within 5 cm
                             // and 35 cm respectively.
                             bool reached = Vector3.Distance(follow.position, fleeTarget) < 0.05f && Vector3.Distance(erb.transform.position, fleeTarget) < 0.35f;
-                            if ((reached || stateTime > 8f))
+                            if (reached || stateTime > 8f)
                             {
                                 // Burrowing lasts 0.75 s here, while the sinking animation on each
                                 // client takes 0.7 s from EV_BURROW.
@@ -533,12 +533,11 @@ namespace RoiDesRats
             }
         }
 
-        /// <summary>
-        /// Dropped is true until droppedUntil, which is set for DropTime seconds after a release
-        /// while out.
-        /// </summary>
         static bool Out(State s) => s == State.Wave || s == State.Exposed || s == State.Flee;
-        // The body is down: left to physics after a release.
+        /// <summary>
+        /// The body is down: left to physics after a release. Dropped is true until droppedUntil,
+        /// which is set for DropTime seconds after a release while out.
+        /// </summary>
         bool Dropped => Time.time < droppedUntil;
 
         void FixedUpdate()
@@ -673,16 +672,16 @@ namespace RoiDesRats
             if (NavMesh.SamplePosition(here, out NavMeshHit nh, 2f, -1)) here = nh.position;
 
             // Anchor against the nearest wall within 3 m
-            float maskD = 3f;
+            float wallD = 3f;
             Vector3 wallAt = Vector3.zero, wallN = Vector3.zero;
             // The same nearest-wall search as PlanFlee, limited to 3 m.
             for (int i = 0; i < 16; i++)
             {
                 Vector3 dir = Quaternion.Euler(0f, i * 22.5f, 0f) * Vector3.forward;
-                if (U.Raycast(here + Vector3.up * 0.45f, dir, maskD, wallMask, out RaycastHit hit)
+                if (U.Raycast(here + Vector3.up * 0.45f, dir, wallD, wallMask, out RaycastHit hit)
                     && Mathf.Abs(hit.normal.y) < 0.4f)
                 {
-                    maskD = hit.distance; wallAt = hit.point; wallN = U.Flat(hit.normal).normalized;
+                    wallD = hit.distance; wallAt = hit.point; wallN = U.Flat(hit.normal).normalized;
                 }
             }
             // The anchor is 0.3 m out from the wall, facing away from it toward the room.
@@ -719,19 +718,19 @@ namespace RoiDesRats
             // Extend past the last corner when the path is shorter than the wave.
             float pathLen = 0f;
             for (int i = 1; i < corners.Count; i++) pathLen += Vector3.Distance(corners[i - 1], corners[i]);
-            float worm = Plugin.CfgWaveLength.Value;
+            float waveLength = Plugin.CfgWaveLength.Value;
             // Example: a 6 m path with a 10 m wave length is extended 4 m beyond the last corner
             // along the last segment's flat direction. A NavMesh raycast clips it at the first
             // edge, and the extension is kept only if it is longer than 0.5 m.
-            if (pathLen < worm)
+            if (pathLen < waveLength)
             {
                 Vector3 cEnd = corners[corners.Count - 1];
                 Vector3 cDir = U.Flat(cEnd - corners[corners.Count - 2]).normalized;
                 if (cDir != Vector3.zero)
                 {
-                    Vector3 chain = cEnd + cDir * (worm - pathLen);
-                    if (NavMesh.Raycast(cEnd, chain, out var chainHit, -1)) chain = chainHit.position;
-                    if (Vector3.Distance(cEnd, chain) > 0.5f) corners.Add(chain);
+                    Vector3 extension = cEnd + cDir * (waveLength - pathLen);
+                    if (NavMesh.Raycast(cEnd, extension, out var extensionHit, -1)) extension = extensionHit.position;
+                    if (Vector3.Distance(cEnd, extension) > 0.5f) corners.Add(extension);
                 }
             }
 
@@ -743,14 +742,14 @@ namespace RoiDesRats
             // consumed becomes 0.2, and the next point falls 0.3 m into the second segment, at 1.5
             // m overall.
             float traveled = 0f, seg = 0.5f, consumed = 0f;
-            for (int cur = 1; cur < corners.Count && traveled < worm; cur++)
+            for (int cur = 1; cur < corners.Count && traveled < waveLength; cur++)
             {
                 Vector3 a = corners[cur - 1], b = corners[cur];
                 float segLen = Vector3.Distance(a, b);
                 float onto = seg - consumed;
                 // traveled grows by 0.5 for each added point and stops before exceeding the wave
-                // length, so there are at most worm / 0.5 + 1 points.
-                for (; onto <= segLen && traveled + seg <= worm; traveled += seg, onto += seg)
+                // length, so there are at most waveLength / 0.5 + 1 points.
+                for (; onto <= segLen && traveled + seg <= waveLength; traveled += seg, onto += seg)
                     pts.Add(Vector3.Lerp(a, b, onto / segLen));
                 consumed = segLen - (onto - seg);
             }
@@ -773,7 +772,7 @@ namespace RoiDesRats
             // Without multiplayer the RPC method is called directly, with a default
             // PhotonMessageInfo.
             if (U.MP) photonView.RPC("RatWaveRPC", RpcTarget.All, new object[] { flat });
-            else RatWaveRPC(flat, default(PhotonMessageInfo));
+            else RatWaveRPC(flat);
             return true;
         }
 
@@ -1082,7 +1081,7 @@ namespace RoiDesRats
                 photonView.RPC("RatKingEventRPC", RpcTarget.All, new object[] { ev });
                 return;
             }
-            RatKingEventRPC(ev, default(PhotonMessageInfo));
+            RatKingEventRPC(ev);
         }
 
         [PunRPC]
@@ -1127,7 +1126,7 @@ namespace RoiDesRats
             }
             if (!placed) placed = SemiFunc.EnemySpawn(enemy);
             if (!placed) return;
-            Plugin.Log.LogInfo("[Roi des rats] Spawned (hidden in the walls) at " + erb.transform.position.ToString());
+            Plugin.Log.LogInfo("[Roi des rats] Spawned (hidden in the walls) at " + erb.transform.position);
             // Already in Spawn, SetState would do nothing, so the entry is restarted by hand and
             // sent to the other clients.
             if (state == State.Spawn)
