@@ -65,14 +65,14 @@ static class PrefabBuilder
         {
             // A failure here only logs a warning. The prefab is still built, and the Sounds
             // entries not yet set stay unset.
-            Sounds.Squeak = Snd.Make("Squeak", 0.6f, 1f, 0.2f, new[] { "squeak_1", "squeak_2", "squeak_3", "squeak_4" });
-            Sounds.Squeal = Snd.Make("Squeal", 1f, 1f, 0f, new[] { "warning" });
-            Sounds.Scratch = Snd.Make("Scratch", 0.55f, 1f, 0.15f, new[] { "scratch_1", "scratch_2" });
-            Sounds.Scurry = Snd.Make("Scurry", 0.9f, 1f, 0f, new[] { "scurry" });
-            Sounds.KingLoop = Snd.Make("KingLoop", 0.6f, 1f, 0f, new[] { "king" });
-            Sounds.Hurt = Snd.Make("Hurt", 0.9f, 1f, 0.15f, new[] { "hurt" });
-            Sounds.Death = Snd.Make("Death", 1f, 1f, 0f, new[] { "death" });
-            Sounds.Burst = Snd.Make("Burst", 1f, 1f, 0.05f, new[] { "burst" });
+            Sounds.Squeak = Snd.Make("Squeak", 0.6f, 1f, 0.2f, "squeak_1", "squeak_2", "squeak_3", "squeak_4");
+            Sounds.Squeal = Snd.Make("Squeal", 1f, 1f, 0f, "warning");
+            Sounds.Scratch = Snd.Make("Scratch", 0.55f, 1f, 0.15f, "scratch_1", "scratch_2");
+            Sounds.Scurry = Snd.Make("Scurry", 0.9f, 1f, 0f, "scurry");
+            Sounds.KingLoop = Snd.Make("KingLoop", 0.6f, 1f, 0f, "king");
+            Sounds.Hurt = Snd.Make("Hurt", 0.9f, 1f, 0.15f, "hurt");
+            Sounds.Death = Snd.Make("Death", 1f, 1f, 0f, "death");
+            Sounds.Burst = Snd.Make("Burst", 1f, 1f, 0.05f, "burst");
         }
         catch (System.Exception e)
         {

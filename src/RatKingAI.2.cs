@@ -68,8 +68,8 @@ namespace RoiDesRats
         private float[] ratSeed;
         private GameObject ratRoot;
         private float squeakTimer, scratchTimer, t;
-        private readonly System.Collections.Generic.Dictionary<int, float> dmgDone = new System.Collections.Generic.Dictionary<int, float>();
-        private readonly System.Collections.Generic.Dictionary<int, float> dmgAcc = new System.Collections.Generic.Dictionary<int, float>();
+        private readonly Dictionary<int, float> dmgDone = new Dictionary<int, float>();
+        private readonly Dictionary<int, float> dmgAcc = new Dictionary<int, float>();
 
         private float waveStart = -99f;
         private const float WaveDepth = 4f; // metres of comet tail
